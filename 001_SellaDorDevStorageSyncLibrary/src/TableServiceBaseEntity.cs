@@ -1,0 +1,8 @@
+using Microsoft.WindowsAzure.StorageClient;
+
+namespace SellaDor.DevStorageSyncLibrary
+{
+    public class TableServiceBaseEntity : Microsoft.WindowsAzure.StorageClient.TableServiceEntity
+    {
+    }
+}

@@ -1,0 +1,72 @@
+using System;
+using Microsoft.WindowsAzure.StorageClient;
+using System.Linq.Expressions;
+
+namespace SellaDor.StorageClientExtensions.Helpers
+{
+    internal class WhereConverter<T, U>: IWhereConverter
+    {
+        public Expression ConvertExpression(Expression sourceExpression)
+        {
+            LambdaExpression l = (LambdaExpression)sourceExpression;
+            BinaryExpression b = (BinaryExpression)l.Body;
+
+            BinaryExpression nb = ConvertBinaryExpression(b);
+            if (nb != null)
+            {
+                return BinaryToLambda<U>(nb);
+            }
+            else
+            {
+                return null;
+            }
+        }
+
+        private BinaryExpression ConvertBinaryExpression(BinaryExpression source)
+        {
+            BinaryExpression nb = null;
+
+            Expression left = ConvertBinaryPart(source.Left);
+            Expression right = ConvertBinaryPart(source.Right);
+
+            if ((left != null) && (right != null))
+            {
+                nb = Expression.MakeBinary(source.NodeType, left, right, source.IsLiftedToNull, source.Method);
+            }
+ 
+            return nb;
+        }
+
+        private Expression ConvertBinaryPart(Expression sourceExp)
+        {
+            Expression newExp = null;
+            Type expType = sourceExp.GetType();
+
+            if (expType == typeof(MemberExpression))
+            {
+                MemberExpression me = (MemberExpression)sourceExp;
+                if (me.Expression.Type == typeof(U))
+                {
+                    ParameterExpression para = Expression.Parameter(typeof(U), "t");
+                    newExp = Expression.MakeMemberAccess(para, me.Member);
+                }
+            }
+            else if (expType == typeof(ConstantExpression))
+            {
+                newExp = sourceExp;
+            }
+            else if (expType == typeof(BinaryExpression))
+            {
+                newExp = ConvertBinaryExpression((BinaryExpression)sourceExp);
+            }
+
+            return newExp;
+        }
+
+        private Expression<Func<T0, bool>> BinaryToLambda<T0>(BinaryExpression be)
+        {
+            ParameterExpression pe = Expression.Parameter(typeof(T0), "t");
+            return Expression.Lambda<Func<T0, bool>>(be, pe);
+        }
+    }
+}

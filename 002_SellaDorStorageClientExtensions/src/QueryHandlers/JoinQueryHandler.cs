@@ -1,0 +1,238 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.WindowsAzure.StorageClient;
+using System.Linq.Expressions;
+using System.Data.Services.Client;
+using System.Threading;
+using System.Reflection;
+using SellaDor.StorageClientExtensions.Helpers;
+
+namespace SellaDor.StorageClientExtensions.QueryHandlers
+{
+    internal class JoinQueryHandler<T, U, V, W> : QueryHandler
+    {
+        const int timeoutMilliseconds = 10000;
+        const int maxTableServiceFilterParams = 15;
+        IQueryable<T> outerData;
+        IQueryable<U> innerData;
+        AutoResetEvent autoEvent;
+
+        public JoinQueryHandler(TableServiceContext context, Expression e, MethodCallExpression m, IQueryable<T> data, JoinOption joinOption, ContinuationToken continuationToken)
+            : base(data, continuationToken)
+        {
+            Expression<Func<T, V>> outerKey = GetExprFromUnary<Expression<Func<T, V>>>(m.Arguments[2]);
+            Expression<Func<U, V>> innerKey = GetExprFromUnary<Expression<Func<U, V>>>(m.Arguments[3]);
+            Expression<Func<T, U, W>> resultSelector = GetExprFromUnary<Expression<Func<T, U, W>>>(m.Arguments[4]);
+
+            switch (joinOption)
+            {
+                case JoinOption.AllInnerEntities:
+                    Data = GetWithAllInnerEntities(context, e, m, data, outerKey, innerKey, resultSelector);
+                    break;
+                case JoinOption.UniqueInnerEntities:
+                    Data = GetWithUniqueInnerEntities(context, e, m, data, outerKey, innerKey, resultSelector);
+                    break;
+            }
+        }
+
+        private IQueryable GetWithUniqueInnerEntities(TableServiceContext context, Expression e, MethodCallExpression m, IQueryable<T> data, Expression<Func<T, V>> outerKey, Expression<Func<U, V>> innerKey, Expression<Func<T, U, W>> resultSelector)
+        {
+             // 1. execute external quert
+            IQueryable<T> outerData = data;
+            if (outerData == null)
+            {
+                string entitySetName = GetValueFromConstant<IXTableServiceQuery>(m.Arguments[0]).EntitySetName;
+                DataServiceQuery<T> q = context.CreateQuery<T>(entitySetName);
+                ParameterExpression tse = Expression.Parameter(typeof(T), "x");
+                q = (DataServiceQuery<T>)Queryable.Select(q, Expression.Lambda<Func<T, T>>(tse, tse));
+                q = SuffixQuery.SuffixWhere(e, q);
+                q = SuffixQuery.SuffixExtras<T>(e, q, ContinuationToken);
+
+                outerData = q;
+            }
+
+            if (outerData.GetType().IsSubclassOf(typeof(DataServiceQuery<T>)))
+            {
+
+                DataServiceQuery<T> q = (DataServiceQuery<T>)outerData;
+                QueryOperationResponse<T> response = (QueryOperationResponse<T>)q.Execute();
+                outerData = response.ToList().AsQueryable();
+                this.ContinuationToken = ContinuationToken.GetFromQueryResponse(response);
+            }
+
+            // 2. ok... let's find out every unique outerKey value in the outerData. Group by them.
+            IQueryable<IGrouping<V, T>> groups = Queryable.GroupBy(outerData, outerKey);
+
+            // 3. execute inner query for each of those unique keys. Each inner query will consist of one field OR'd multiple times
+            string entitySetNameInner = GetValueFromConstant<IXTableServiceQuery>(m.Arguments[1]).EntitySetName;
+            ConcurrentQuery<U> concurrentQuery = new ConcurrentQuery<U>();
+
+            BinaryExpression basePredicate = null;
+            int pc = 0, pt = 0;
+
+            foreach (IGrouping<V, T> g in groups)
+            {
+                BinaryExpression curExp = BuildEqFuncFor<U>(innerKey.Body, g.Key, out pc);
+                pt += pc;
+                if (pt > maxTableServiceFilterParams)
+                {
+                     concurrentQuery.AddQuery(context.CreateQuery<U>(entitySetNameInner).Where(BinaryToLambda<U>(basePredicate)));
+                    basePredicate = curExp;
+                    pt = pc;
+                }
+                else
+                {
+                    if (basePredicate == null) basePredicate = curExp;
+                    else {
+                    basePredicate = Expression.Or(basePredicate, curExp);
+                }
+                }
+            }
+
+            concurrentQuery.AddQuery(context.CreateQuery<U>(entitySetNameInner).Where(BinaryToLambda<U>(basePredicate)));
+
+            // ok... now we have out list of inner entities
+            IEnumerable<U> innerData = concurrentQuery.Execute();
+
+            return Queryable.Join(outerData, innerData, outerKey, innerKey, resultSelector);
+        }
+
+        private IQueryable GetWithAllInnerEntities(TableServiceContext context, Expression e, MethodCallExpression m, IQueryable<T> data, Expression<Func<T, V>> outerKey, Expression<Func<U, V>> innerKey, Expression<Func<T, U, W>> resultSelector)
+        {
+             // 1. execute external quert
+            this.outerData = data;
+            this.innerData = null;
+            this.autoEvent = new AutoResetEvent(false);
+
+            if (this.outerData == null)
+            {
+                string entitySetNameOuter = GetValueFromConstant<IXTableServiceQuery>(m.Arguments[0]).EntitySetName;
+                DataServiceQuery<T> q = context.CreateQuery<T>(entitySetNameOuter);
+                ParameterExpression tse = Expression.Parameter(typeof(T), "x");
+                q = (DataServiceQuery<T>)Queryable.Select(q, Expression.Lambda<Func<T, T>>(tse, tse));
+                q = SuffixQuery.SuffixWhere(e, q);
+                q = SuffixQuery.SuffixExtras<T>(e, q, ContinuationToken);
+
+                q.BeginExecute(SetOuterData, q);
+            }
+            else
+            {
+                this.outerData = data;
+            }
+
+            // 3. build query for every inner item
+            string entitySetNameInner = GetValueFromConstant<IXTableServiceQuery>(m.Arguments[1]).EntitySetName;
+            int c;
+            DataServiceQuery<U> q2 = context.CreateQuery<U>(entitySetNameInner);
+            BinaryExpression be = BuildEqFuncFor<U>(innerKey.Body, outerKey.Body, out c);
+            if (be != null)
+            {
+                q2 = (DataServiceQuery<U>)Queryable.Where(q2, BinaryToLambda<U>(be));
+            }
+            q2.BeginExecute(SetInnerData, q2);
+
+            // wait until both queries have finished before continuing.
+            this.autoEvent.WaitOne(timeoutMilliseconds, false);
+
+            return Queryable.Join(this.outerData, this.innerData, outerKey, innerKey, resultSelector);
+        }
+
+        private void SetOuterData(IAsyncResult result)
+        {
+            DataServiceQuery<T> q = (result.AsyncState as DataServiceQuery<T>);
+            QueryOperationResponse<T> result2 = (QueryOperationResponse<T>)q.EndExecute(result);
+            this.outerData = result2.AsQueryable();
+            this.ContinuationToken = ContinuationToken.GetFromQueryResponse(result2);
+
+            if (this.innerData != null)
+            {
+                this.autoEvent.Set();
+            }
+        }
+
+        private void SetInnerData(IAsyncResult result)
+        {
+            DataServiceQuery<U> q = (result.AsyncState as DataServiceQuery<U>);
+            this.innerData = q.EndExecute(result).AsQueryable();
+          
+            if (this.outerData != null)
+            {
+                this.autoEvent.Set();
+            }
+        }
+
+        private static BinaryExpression BuildEqFuncFor<T>(Expression prop, object val, out int paramCount)
+        {
+            BinaryExpression basePredicate = null;
+            ParameterExpression pe = Expression.Parameter(typeof(T), "t");
+
+            paramCount = 0;
+
+            if (prop.GetType() == typeof(NewExpression))
+            {
+                NewExpression ne = (NewExpression)prop;
+
+                object[] propVals;
+                if (val.GetType() == typeof(NewExpression))
+                { // ok.. this is an actual a new expression (so it was NOT null)
+                    NewExpression nVal = (NewExpression)val;
+                    propVals = nVal.Arguments.ToArray();
+                }
+                else
+                {
+                    propVals = val.GetType().GetProperties().Select(p => p.GetValue(val, null)).ToArray();
+                }
+
+                for (int i = 0; i < ne.Arguments.Count; i++)
+                {
+                    Expression branch = ne.Arguments[i];
+                    object value = propVals[i];
+                    BinaryExpression be = GetExpressionFromValue(branch, value);
+                    if (be != null)
+                    {
+                        if (basePredicate == null)
+                        {
+                            basePredicate = be;
+                        }
+                        else
+                        {
+                            basePredicate = Expression.And(basePredicate, be);
+                        }
+                        paramCount++;
+                    }
+                }
+            }
+            else
+            {
+                basePredicate = GetExpressionFromValue(prop, val);
+                paramCount++;
+            }
+
+            return basePredicate;
+        }
+
+        private Expression<Func<T0, bool>> BinaryToLambda<T0>(BinaryExpression be)
+        {
+            ParameterExpression pe = Expression.Parameter(typeof(T0), "t");
+            return Expression.Lambda<Func<T0, bool>>(be, pe);
+        }
+
+        private static BinaryExpression GetExpressionFromValue(Expression exp, object value)
+        {   // FYI : Table storage does NOT support string.equals(string) :(
+            BinaryExpression be = null;
+            Type valType = value.GetType();
+            if (valType != typeof(MemberExpression))
+            {
+                if (valType == typeof(ConstantExpression))
+                {
+                    ConstantExpression val = (ConstantExpression)value;
+                    value = val.Value;
+                }
+
+                be = Expression.Equal(exp, Expression.Constant(value));
+            }
+            return be;
+        }
+    }
+}
