@@ -76,9 +76,9 @@ namespace DevStorageSync
 			}
 
 			// NOTE: Can't read a list of arguments with no prefix from a link so this is the final argument.
-			if (args.Length > 1)
+			if (args.Length > 2)
 			{
-				// More than one argument is required; the last one is split on semicolons, so
+				// Three arguments are required, the two above and the assemblies; the last one is split on semicolons, so
 				// "a.dll;b.dll" yields two assembly paths.
 				assemblies = args.Last().Replace("\"", "").Split(";".ToCharArray());
 			}
