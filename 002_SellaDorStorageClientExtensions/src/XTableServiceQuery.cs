@@ -16,7 +16,7 @@ namespace SellaDor.StorageClientExtensions
     ///   A <see cref="XTableServiceQuery{T}"/> is the extended version of <see cref="TableServiceQuery{T}"/>
     ///   mirrors the latter in deferred execution behavior.
     /// </remarks>
-    public class XTableServiceQuery<T> : IQueryable<T>, IQueryable, IXTableServiceQuery
+    public class XTableServiceQuery<T> : IOrderedQueryable<T>, IQueryable<T>, IQueryable, IXTableServiceQuery
     {
         private Expression _expression;
         private TableServiceContext _context;

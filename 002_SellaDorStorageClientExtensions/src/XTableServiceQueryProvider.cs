@@ -141,7 +141,17 @@ namespace SellaDor.StorageClientExtensions
 
 			// The stored token is passed in before the visitor runs, so a paging position kept
 			// from an earlier execution applies to this one.
-			XTableServiceVisitor handler = new XTableServiceVisitor(this.Context, expression, this.JoinOption, this.ContinuationToken);
+			XTableServiceVisitor handler;
+			try
+			{
+				handler = new XTableServiceVisitor(this.Context, expression, this.JoinOption, this.ContinuationToken);
+			}
+			catch (System.Reflection.TargetInvocationException tie)
+			{
+				// The visitor builds each query handler through Activator, which wraps the
+				// handler's own exception, such as First's InvalidOperationException.
+				throw tie.InnerException;
+			}
 
 			// The stored token is always replaced with whatever the visitor leaves, including
 			// null, so the next Execute on this provider continues from where this one stopped.

@@ -7,7 +7,7 @@ using SellaDor.StorageClientExtensions.QueryHandlers;
 
 namespace SellaDor.StorageClientExtensions
 {
-    internal class XTableServiceVisitor : Helpers.ExpressionVisitor
+    internal class XTableServiceVisitor : ExpressionVisitor
     {
         private object _data;
         private Expression _expression;
