@@ -30,13 +30,20 @@ namespace Tests
             return new XTableServiceContext("http://127.0.0.1:" + port + "/" + account, new StorageCredentials(account, "key"));
         }
 
-        /// <summary>A context whose Customers table holds customers 1 to count, in partition p, aged 10 times their number.</summary>
-        public XTableServiceContext WithCustomers(int count)
+        /// <summary>
+        /// A context whose Customers table holds customers 1 to count, in partition p, aged 10 times their number, and
+        /// whose Orders table holds orders 01 to the number given, in partition p, order i of customer (i - 1) % count + 1 for a total of i.
+        /// </summary>
+        public XTableServiceContext WithCustomers(int count, int orders = 0)
         {
             XTableServiceContext context = NewContext();
             foreach (int i in Enumerable.Range(1, count))
             {
                 context.AddObject("Customers", new Customer { PartitionKey = "p", RowKey = i.ToString(), Name = "c" + i, Age = 10 * i });
+            }
+            foreach (int i in Enumerable.Range(1, orders))
+            {
+                context.AddObject("Orders", new Order { PartitionKey = "p", RowKey = i.ToString("D2"), CustomerId = ((i - 1) % count + 1).ToString(), Total = i });
             }
             context.SaveChanges();
             return context;

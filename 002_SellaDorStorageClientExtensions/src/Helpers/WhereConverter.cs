@@ -40,9 +40,8 @@ namespace SellaDor.StorageClientExtensions.Helpers
         private Expression ConvertBinaryPart(Expression sourceExp)
         {
             Expression newExp = null;
-            Type expType = sourceExp.GetType();
 
-            if (expType == typeof(MemberExpression))
+            if (sourceExp is MemberExpression)
             {
                 MemberExpression me = (MemberExpression)sourceExp;
                 if (me.Expression.Type == typeof(U))
@@ -51,11 +50,11 @@ namespace SellaDor.StorageClientExtensions.Helpers
                     newExp = Expression.MakeMemberAccess(para, me.Member);
                 }
             }
-            else if (expType == typeof(ConstantExpression))
+            else if (sourceExp is ConstantExpression)
             {
                 newExp = sourceExp;
             }
-            else if (expType == typeof(BinaryExpression))
+            else if (sourceExp is BinaryExpression)
             {
                 newExp = ConvertBinaryExpression((BinaryExpression)sourceExp);
             }

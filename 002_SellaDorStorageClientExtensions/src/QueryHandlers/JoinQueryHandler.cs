@@ -222,7 +222,7 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
         {   // FYI : Table storage does NOT support string.equals(string) :(
             BinaryExpression be = null;
             Type valType = value.GetType();
-            if (valType != typeof(MemberExpression))
+            if (!(value is MemberExpression))
             {
                 if (valType == typeof(ConstantExpression))
                 {
