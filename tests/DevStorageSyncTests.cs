@@ -2,16 +2,19 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using DataLayer;
 using DevStorageSync;
 using SellaDor.DevStorageSyncLibrary;
 using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {
     public class DevStorageSyncTests : IDisposable
     {
         private readonly ScratchDatabase db = new ScratchDatabase();
-        private readonly string[] assemblies = { typeof(Widget).Assembly.Location };
+        private readonly string[] assemblies = { typeof(Customer).Assembly.Location };
 
         public void Dispose()
         {
@@ -48,8 +51,8 @@ namespace Tests
                 Assert.Equal("Synchronisation Summary", form.Text);
                 Assert.Equal(new[]
                 {
-                    "Create Widgets Add: Name, Count, Size, Weight, Made, Sold, Code, PartitionKey, RowKey, Timestamp.",
-                    "Create Gadgets Add: Label, PartitionKey, RowKey, Timestamp.",
+                    "Create Customers Add: Name, Age, Active, PartitionKey, RowKey, Timestamp.",
+                    "Create Orders Add: CustomerId, Total, Quantity, Placed, Reference, PartitionKey, RowKey, Timestamp.",
                 }, Rows(form));
             }
         }
@@ -58,12 +61,12 @@ namespace Tests
         public void ExistingDatabasePlansAltersAndDropsAndNothingForAnUnchangedTable()
         {
             SyncNow(true);
-            db.Execute("ALTER TABLE `" + db.Name + "`.Widgets DROP COLUMN Sold, MODIFY COLUMN Count VARCHAR(10), ADD COLUMN Legacy INT");
+            db.Execute("ALTER TABLE `" + db.Name + "`.Orders DROP COLUMN Reference, MODIFY COLUMN Quantity VARCHAR(10), ADD COLUMN Legacy INT");
             db.Execute("CREATE TABLE `" + db.Name + "`.Retired (Id INT)");
 
             using (SyncForm form = NewForm())
             {
-                Assert.Equal(new[] { "Alter Widgets Add: Sold. Alter: Count. Drop: Legacy.", "Drop Retired " }, Rows(form));
+                Assert.Equal(new[] { "Alter Orders Add: Reference. Alter: Quantity. Drop: Legacy.", "Drop Retired " }, Rows(form));
             }
         }
 
@@ -71,16 +74,16 @@ namespace Tests
         public void DoNotDropHidesDropsUntilUnticked()
         {
             SyncNow(true);
-            db.Execute("ALTER TABLE `" + db.Name + "`.Gadgets ADD COLUMN Legacy INT");
+            db.Execute("ALTER TABLE `" + db.Name + "`.Customers ADD COLUMN Legacy INT");
             db.Execute("CREATE TABLE `" + db.Name + "`.Retired (Id INT)");
 
             using (SyncForm form = NewForm())
             {
                 CheckBox doNotDrop = (CheckBox)form.Controls["DoNotDrop"];
                 doNotDrop.Checked = true;
-                Assert.Equal(new[] { "Alter Gadgets " }, Rows(form));
+                Assert.Equal(new[] { "Alter Customers " }, Rows(form));
                 doNotDrop.Checked = false;
-                Assert.Equal(new[] { "Alter Gadgets Drop: Legacy.", "Drop Retired " }, Rows(form));
+                Assert.Equal(new[] { "Alter Customers Drop: Legacy.", "Drop Retired " }, Rows(form));
             }
         }
 
@@ -90,8 +93,8 @@ namespace Tests
             SyncNow(true);
 
             Assert.Equal(new[] { "latin1_bin" }, db.Column("SELECT DEFAULT_COLLATION_NAME FROM information_schema.SCHEMATA WHERE SCHEMA_NAME = @db"));
-            Assert.Equal(new[] { "Code", "Count", "Made", "Name", "PartitionKey", "RowKey", "Size", "Sold", "Timestamp", "Weight" }, Columns("Widgets"));
-            Assert.Equal(new[] { "Gadgets:PartitionKey", "Gadgets:RowKey", "Widgets:PartitionKey", "Widgets:RowKey" },
+            Assert.Equal(new[] { "CustomerId", "PartitionKey", "Placed", "Quantity", "Reference", "RowKey", "Timestamp", "Total" }, Columns("Orders"));
+            Assert.Equal(new[] { "Customers:PartitionKey", "Customers:RowKey", "Orders:PartitionKey", "Orders:RowKey" },
                 db.Column("SELECT CONCAT(TABLE_NAME, ':', COLUMN_NAME) FROM information_schema.KEY_COLUMN_USAGE WHERE TABLE_SCHEMA = @db AND CONSTRAINT_NAME = 'PRIMARY' ORDER BY 1"));
             using (SyncForm form = NewForm())
             {
@@ -103,17 +106,17 @@ namespace Tests
         public void SyncAltersColumnsAndDropsOnlyWhenAsked()
         {
             SyncNow(true);
-            db.Execute("ALTER TABLE `" + db.Name + "`.Gadgets DROP COLUMN Label, ADD COLUMN Legacy INT");
-            db.Execute("ALTER TABLE `" + db.Name + "`.Widgets MODIFY COLUMN Count VARCHAR(10)");
+            db.Execute("ALTER TABLE `" + db.Name + "`.Customers DROP COLUMN Name, ADD COLUMN Legacy INT");
+            db.Execute("ALTER TABLE `" + db.Name + "`.Orders MODIFY COLUMN Quantity VARCHAR(10)");
             db.Execute("CREATE TABLE `" + db.Name + "`.Retired (Id INT)");
 
             SyncNow(false);
-            Assert.Equal(new[] { "Label", "Legacy", "PartitionKey", "RowKey", "Timestamp" }, Columns("Gadgets"));
-            Assert.Equal(new[] { "int" }, db.Column("SELECT DATA_TYPE FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = @db AND TABLE_NAME = 'Widgets' AND COLUMN_NAME = 'Count'"));
+            Assert.Equal(new[] { "Active", "Age", "Legacy", "Name", "PartitionKey", "RowKey", "Timestamp" }, Columns("Customers"));
+            Assert.Equal(new[] { "bigint" }, db.Column("SELECT DATA_TYPE FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = @db AND TABLE_NAME = 'Orders' AND COLUMN_NAME = 'Quantity'"));
             Assert.Equal(new[] { "Id" }, Columns("Retired"));
 
             SyncNow(true);
-            Assert.Equal(new[] { "Label", "PartitionKey", "RowKey", "Timestamp" }, Columns("Gadgets"));
+            Assert.Equal(new[] { "Active", "Age", "Name", "PartitionKey", "RowKey", "Timestamp" }, Columns("Customers"));
             Assert.Empty(Columns("Retired"));
         }
 
