@@ -85,6 +85,7 @@ namespace Microsoft.SqlServer.Management.Smo
                         int length = row[3] is DBNull ? 0 : Convert.ToInt32(row[3]);
                         table.Load((string)row[1], DataType.FromServer((string)row[2], length), (string)row[4] == "PRI");
                     }
+                    tables.ForEach(t => t.MarkSaved());
                 }
                 return tables;
             }

@@ -33,12 +33,11 @@ namespace Microsoft.SqlServer.Management.Smo
 
         internal void Load(string columnName, DataType dataType, bool primaryKey)
         {
-            Columns.Add(new Column(this, columnName, dataType) { Saved = true });
+            Columns.Add(new Column(this, columnName, dataType));
             if (primaryKey)
             {
                 if (Indexes.Count == 0) Indexes.Add(new Index(this, "PK_" + Name));
                 Indexes[0].IndexedColumns.Add(new IndexedColumn(Indexes[0], columnName));
-                Indexes[0].SavedKeys = Indexes[0].KeyList();
             }
         }
 
@@ -74,7 +73,8 @@ namespace Microsoft.SqlServer.Management.Smo
             Parent.Parent.ConnectionContext.ExecuteNonQuery(sql);
         }
 
-        private void MarkSaved()
+        /// <summary>Records the columns and key as the server now has them.</summary>
+        internal void MarkSaved()
         {
             foreach (Column column in Columns) column.Saved = true;
             foreach (Index index in Indexes) index.SavedKeys = index.KeyList();
