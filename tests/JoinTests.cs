@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Services.Client;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using DataLayer;
+using Microsoft.WindowsAzure;
 using SellaDor.StorageClientExtensions;
 using Xunit;
 
@@ -46,6 +50,11 @@ namespace Tests
                          select new { o, c };
 
             Assert.Equal(Expected(3, 1, 2, 3, 4), Pairs(joined.ToList(), j => j.o, j => j.c));
+            Assert.Empty(joined.Where(j => j.o.Total > 100).ToList());
+            var filteredFirst = from o in context.CreateQuery<Order>("Orders").Where(o => o.Total > 2)
+                                join c in context.CreateQuery<Customer>("Customers") on o.CustomerId equals c.RowKey
+                                select new { o, c };
+            Assert.Equal(Expected(3, 3, 4), Pairs(filteredFirst.ToList(), j => j.o, j => j.c));
         }
 
         [Theory]
@@ -57,10 +66,27 @@ namespace Tests
             var joined = (from o in context.CreateQuery<Order>("Orders")
                           join c in context.CreateQuery<Customer>("Customers") on o.CustomerId equals c.RowKey
                           where o.Total > 3
+                          where o.Total < 6
                           select new { o, c }).Take(2);
 
             Assert.Equal(Expected(3, 4, 5), Pairs(joined.ToList(), j => j.o, j => j.c));
-            Assert.Contains("/Orders()?$filter=Total gt 3.0&$top=2", requests.Select(r => r.Substring(r.IndexOf("/Orders"))));
+            Assert.Contains("/Orders()?$filter=(Total lt 6.0) and (Total gt 3.0)&$top=2", requests.Select(r => r.Substring(r.IndexOf("/Orders"))));
+        }
+
+        [Fact]
+        public void AllInnerEntitiesJoinThrowsWhenAQueryFailsOrGoesUnanswered()
+        {
+            XTableServiceContext context = Context(3, 4, JoinOption.AllInnerEntities);
+            Assert.Throws<DataServiceQueryException>(() => context.CreateQuery<Order>("Orders")
+                .Join(context.CreateQuery<Customer>("No-Table"), o => o.CustomerId, c => c.RowKey, (o, c) => o).ToList());
+
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            context = new XTableServiceContext("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/a", new StorageCredentials("a", "key"));
+            context.JoinOption = JoinOption.AllInnerEntities;
+            Assert.Throws<TimeoutException>(() => context.CreateQuery<Order>("Orders")
+                .Join(context.CreateQuery<Customer>("Customers"), o => o.CustomerId, c => c.RowKey, (o, c) => o).ToList());
+            silent.Stop();
         }
 
         [Fact]

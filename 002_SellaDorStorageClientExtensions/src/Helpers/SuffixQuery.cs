@@ -1,6 +1,6 @@
 /*
  * Rebuilds parts of a LINQ call chain onto a DataServiceQuery so the service receives them:
- * SuffixWhere adds a filter, and SuffixExtras adds paging options plus a row limit. Both search
+ * SuffixWhere adds every filter, and SuffixExtras adds paging options plus a row limit. Both search
  * the chain with FindMethodCall, which follows each call's source argument from the outermost
  * operator inward.
  */
@@ -49,13 +49,13 @@ namespace SellaDor.StorageClientExtensions.Helpers
 				result = (Expression<Func<T, bool>>)converter.ConvertExpression(unary.Operand);
 			}
 
-			// apply the where
+			// apply the where, then every Where further in the chain
 			if (result != null)
 			{
-				return (DataServiceQuery<T>)data.Where(result);
+				data = (DataServiceQuery<T>)data.Where(result);
 			}
 
-			return data;
+			return SuffixWhere(methodExpr.Arguments[0], data);
 		}
 
 		public static DataServiceQuery<T> SuffixExtras<T>(Expression baseExpression, DataServiceQuery<T> data, ContinuationToken continuationToken)

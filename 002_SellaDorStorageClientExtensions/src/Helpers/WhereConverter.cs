@@ -6,6 +6,8 @@ namespace SellaDor.StorageClientExtensions.Helpers
 {
     internal class WhereConverter<T, U>: IWhereConverter
     {
+        private readonly ParameterExpression para = Expression.Parameter(typeof(U), "t");
+
         public Expression ConvertExpression(Expression sourceExpression)
         {
             LambdaExpression l = (LambdaExpression)sourceExpression;
@@ -46,7 +48,6 @@ namespace SellaDor.StorageClientExtensions.Helpers
                 MemberExpression me = (MemberExpression)sourceExp;
                 if (me.Expression.Type == typeof(U))
                 {
-                    ParameterExpression para = Expression.Parameter(typeof(U), "t");
                     newExp = Expression.MakeMemberAccess(para, me.Member);
                 }
             }
@@ -64,8 +65,7 @@ namespace SellaDor.StorageClientExtensions.Helpers
 
         private Expression<Func<T0, bool>> BinaryToLambda<T0>(BinaryExpression be)
         {
-            ParameterExpression pe = Expression.Parameter(typeof(T0), "t");
-            return Expression.Lambda<Func<T0, bool>>(be, pe);
+            return Expression.Lambda<Func<T0, bool>>(be, para);
         }
     }
 }

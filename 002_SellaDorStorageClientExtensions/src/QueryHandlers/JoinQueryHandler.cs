@@ -17,6 +17,7 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
         IQueryable<T> outerData;
         IQueryable<U> innerData;
         AutoResetEvent autoEvent;
+        Exception error;
 
         public JoinQueryHandler(TableServiceContext context, Expression e, MethodCallExpression m, IQueryable<T> data, JoinOption joinOption, ContinuationToken continuationToken)
             : base(data, continuationToken)
@@ -77,7 +78,7 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
                 pt += pc;
                 if (pt > maxTableServiceFilterParams)
                 {
-                     concurrentQuery.AddQuery(context.CreateQuery<U>(entitySetNameInner).Where(BinaryToLambda<U>(basePredicate)));
+                     concurrentQuery.AddQuery(context.CreateQuery<U>(entitySetNameInner).Where(BinaryToLambda<U>(basePredicate, innerKey.Parameters[0])));
                     basePredicate = curExp;
                     pt = pc;
                 }
@@ -90,7 +91,8 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
                 }
             }
 
-            concurrentQuery.AddQuery(context.CreateQuery<U>(entitySetNameInner).Where(BinaryToLambda<U>(basePredicate)));
+            // with no outer entities there is nothing to look up
+            if (basePredicate != null) concurrentQuery.AddQuery(context.CreateQuery<U>(entitySetNameInner).Where(BinaryToLambda<U>(basePredicate, innerKey.Parameters[0])));
 
             // ok... now we have out list of inner entities
             IEnumerable<U> innerData = concurrentQuery.Execute();
@@ -116,6 +118,12 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
 
                 q.BeginExecute(SetOuterData, q);
             }
+            else if (data is DataServiceQuery<T>)
+            {
+                // a query built before the join, such as a Where, runs at once with the inner one
+                this.outerData = null;
+                ((DataServiceQuery<T>)data).BeginExecute(SetOuterData, data);
+            }
             else
             {
                 this.outerData = data;
@@ -128,12 +136,19 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
             BinaryExpression be = BuildEqFuncFor<U>(innerKey.Body, outerKey.Body, out c);
             if (be != null)
             {
-                q2 = (DataServiceQuery<U>)Queryable.Where(q2, BinaryToLambda<U>(be));
+                q2 = (DataServiceQuery<U>)Queryable.Where(q2, BinaryToLambda<U>(be, innerKey.Parameters[0]));
             }
             q2.BeginExecute(SetInnerData, q2);
 
-            // wait until both queries have finished before continuing.
-            this.autoEvent.WaitOne(timeoutMilliseconds, false);
+            // wait until both queries have finished, or one has failed, before continuing.
+            if (!this.autoEvent.WaitOne(timeoutMilliseconds, false))
+            {
+                throw new TimeoutException("The join's queries did not finish within " + timeoutMilliseconds + " ms.");
+            }
+            if (this.error != null)
+            {
+                throw this.error;
+            }
 
             return Queryable.Join(this.outerData, this.innerData, outerKey, innerKey, resultSelector);
         }
@@ -141,12 +156,24 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
         private void SetOuterData(IAsyncResult result)
         {
             DataServiceQuery<T> q = (result.AsyncState as DataServiceQuery<T>);
-            QueryOperationResponse<T> result2 = (QueryOperationResponse<T>)q.EndExecute(result);
-            this.outerData = result2.AsQueryable();
-            this.ContinuationToken = ContinuationToken.GetFromQueryResponse(result2);
-
-            if (this.innerData != null)
+            try
             {
+                QueryOperationResponse<T> result2 = (QueryOperationResponse<T>)q.EndExecute(result);
+                lock (this.autoEvent)
+                {
+                    this.outerData = result2.AsQueryable();
+                    this.ContinuationToken = ContinuationToken.GetFromQueryResponse(result2);
+
+                    if (this.innerData != null)
+                    {
+                        this.autoEvent.Set();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                // handed to the waiting thread, which throws it
+                this.error = ex;
                 this.autoEvent.Set();
             }
         }
@@ -154,10 +181,22 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
         private void SetInnerData(IAsyncResult result)
         {
             DataServiceQuery<U> q = (result.AsyncState as DataServiceQuery<U>);
-            this.innerData = q.EndExecute(result).AsQueryable();
-          
-            if (this.outerData != null)
+            try
             {
+                IQueryable<U> data = q.EndExecute(result).AsQueryable();
+                lock (this.autoEvent)
+                {
+                    this.innerData = data;
+
+                    if (this.outerData != null)
+                    {
+                        this.autoEvent.Set();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                this.error = ex;
                 this.autoEvent.Set();
             }
         }
@@ -212,9 +251,8 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
             return basePredicate;
         }
 
-        private Expression<Func<T0, bool>> BinaryToLambda<T0>(BinaryExpression be)
+        private Expression<Func<T0, bool>> BinaryToLambda<T0>(BinaryExpression be, ParameterExpression pe)
         {
-            ParameterExpression pe = Expression.Parameter(typeof(T0), "t");
             return Expression.Lambda<Func<T0, bool>>(be, pe);
         }
 
