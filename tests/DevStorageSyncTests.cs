@@ -1,9 +1,11 @@
 using System;
+using System.Data.Services.Client;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using DataLayer;
 using DevStorageSync;
+using Microsoft.WindowsAzure.StorageClient;
 using SellaDor.DevStorageSyncLibrary;
 using Xunit;
 
@@ -96,7 +98,35 @@ namespace Tests
             Assert.Equal(new[] { "CustomerId", "PartitionKey", "Placed", "Quantity", "Reference", "RowKey", "Timestamp", "Total" }, Columns("Orders"));
             Assert.Equal(new[] { "Customers:PartitionKey", "Customers:RowKey", "Orders:PartitionKey", "Orders:RowKey" },
                 db.Column("SELECT CONCAT(TABLE_NAME, ':', COLUMN_NAME) FROM information_schema.KEY_COLUMN_USAGE WHERE TABLE_SCHEMA = @db AND CONSTRAINT_NAME = 'PRIMARY' ORDER BY 1"));
+            db.Execute("INSERT INTO `" + db.Name + "`.Orders (PartitionKey, RowKey, Total) VALUES ('p', 'r', 1234567.891)");
+            Assert.Equal(new[] { "1234567.891" }, db.Column("SELECT Total FROM `" + db.Name + "`.Orders"));
             using (SyncForm form = NewForm())
+            {
+                Assert.Empty(Rows(form));
+            }
+        }
+
+        public class Picture : TableServiceBaseEntity
+        {
+            public byte[] Image { get; set; }
+            public decimal Price { get; set; }
+        }
+
+        public class PictureContext : TableServiceContext
+        {
+            public PictureContext() : base("http://127.0.0.1", null) { }
+
+            public DataServiceQuery<Picture> Pictures { get { return CreateQuery<Picture>("Pictures"); } }
+        }
+
+        [Fact]
+        public void SyncGivesBinaryPropertiesAColumnAndSkipsTypesNoColumnHolds()
+        {
+            string[] pictures = { typeof(Picture).Assembly.Location };
+            new Synchroniser(pictures, ScratchDatabase.Server, db.Name).Execute(true);
+
+            Assert.Equal(new[] { "Image", "PartitionKey", "RowKey", "Timestamp" }, Columns("Pictures"));
+            using (SyncForm form = new SyncForm(ScratchDatabase.Server, db.Name, pictures))
             {
                 Assert.Empty(Rows(form));
             }

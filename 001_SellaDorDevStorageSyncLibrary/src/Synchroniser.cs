@@ -122,6 +122,7 @@ namespace SellaDor.DevStorageSyncLibrary
             {
                 String name = properties[i].Name;
                 DataType type = GetTableColumnType(properties[i].PropertyType);
+                if (type == null) continue; // no column holds this type, such as decimal
                 if (columns.Contains(properties[i].Name))
                 {
                     Column column = columns[properties[i].Name];
@@ -166,7 +167,7 @@ namespace SellaDor.DevStorageSyncLibrary
             {
                 String name = properties[i].Name;
                 DataType type = GetTableColumnType(properties[i].PropertyType);
-                action.AddColumn(name, type);
+                if (type != null) action.AddColumn(name, type);
             }
             return action;
         }
@@ -178,10 +179,11 @@ namespace SellaDor.DevStorageSyncLibrary
             if (type.IndexOf("System.String") > -1) result = DataType.NVarChar(1000);
             else if (type.IndexOf("System.Int32") > -1) result = DataType.Int;
             else if (type.IndexOf("System.Int64") > -1) result = DataType.BigInt;
-            else if (type.IndexOf("System.Double") > -1) result = DataType.Real;
+            else if (type.IndexOf("System.Double") > -1) result = DataType.Float;
             else if (type.IndexOf("System.DateTime") > -1) result = DataType.DateTime;
             else if (type.IndexOf("System.Boolean") > -1) result = DataType.Bit;
             else if (type.IndexOf("System.Guid") > -1) result = DataType.UniqueIdentifier;
+            else if (type.IndexOf("System.Byte[]") > -1) result = DataType.VarBinaryMax;
             return result;
         }
 

@@ -82,7 +82,7 @@ namespace Microsoft.SqlServer.Management.Smo
                             table = new Table(this, (string)row[0]);
                             tables.Add(table);
                         }
-                        int length = row[3] is DBNull ? 0 : Convert.ToInt32(row[3]);
+                        int length = (string)row[2] == "varchar" ? Convert.ToInt32(row[3]) : 0;
                         table.Load((string)row[1], DataType.FromServer((string)row[2], length), (string)row[4] == "PRI");
                     }
                     tables.ForEach(t => t.MarkSaved());

@@ -1,6 +1,7 @@
 // Stand-in for SMO's Table, Column, DataType and their collections (SQL Server can't run here):
-// the members that Synchroniser calls, done for real on MariaDB. nvarchar(n) is written VARCHAR(n)
-// and uniqueidentifier UUID, and each reads back under its SQL Server name.
+// the members that Synchroniser calls, done for real on MariaDB. nvarchar(n) is written VARCHAR(n),
+// uniqueidentifier UUID, real FLOAT, float DOUBLE and varbinary(max) LONGBLOB, and each reads back
+// under its SQL Server name.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -155,9 +156,11 @@ namespace Microsoft.SqlServer.Management.Smo
         public static DataType Int { get { return new DataType("int", 0); } }
         public static DataType BigInt { get { return new DataType("bigint", 0); } }
         public static DataType Real { get { return new DataType("real", 0); } }
+        public static DataType Float { get { return new DataType("float", 0); } }
         public static DataType DateTime { get { return new DataType("datetime", 0); } }
         public static DataType Bit { get { return new DataType("bit", 0); } }
         public static DataType UniqueIdentifier { get { return new DataType("uniqueidentifier", 0); } }
+        public static DataType VarBinaryMax { get { return new DataType("varbinary", -1); } }
 
         /// <summary>The type as MariaDB writes it.</summary>
         internal string ServerType
@@ -168,6 +171,9 @@ namespace Microsoft.SqlServer.Management.Smo
                 {
                     case "nvarchar": return "VARCHAR(" + MaximumLength + ")";
                     case "uniqueidentifier": return "UUID";
+                    case "real": return "FLOAT";
+                    case "float": return "DOUBLE";
+                    case "varbinary": return "LONGBLOB";
                     default: return Name.ToUpperInvariant();
                 }
             }
@@ -179,7 +185,9 @@ namespace Microsoft.SqlServer.Management.Smo
             switch (dataType)
             {
                 case "varchar": return NVarChar(maximumLength);
-                case "double": return Real;
+                case "float": return Real;
+                case "double": return Float;
+                case "longblob": return VarBinaryMax;
                 case "uuid": return UniqueIdentifier;
                 default: return new DataType(dataType, 0);
             }
