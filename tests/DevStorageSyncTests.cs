@@ -16,7 +16,7 @@ namespace Tests
     public class DevStorageSyncTests : IDisposable
     {
         private readonly ScratchDatabase db = new ScratchDatabase();
-        private readonly string[] assemblies = { typeof(Customer).Assembly.Location };
+        private string[] assemblies = { typeof(Customer).Assembly.Location };
 
         public void Dispose()
         {
@@ -122,11 +122,11 @@ namespace Tests
         [Fact]
         public void SyncGivesBinaryPropertiesAColumnAndSkipsTypesNoColumnHolds()
         {
-            string[] pictures = { typeof(Picture).Assembly.Location };
-            new Synchroniser(pictures, ScratchDatabase.Server, db.Name).Execute(true);
+            assemblies = new[] { typeof(Picture).Assembly.Location };
+            SyncNow(true);
 
             Assert.Equal(new[] { "Image", "PartitionKey", "RowKey", "Timestamp" }, Columns("Pictures"));
-            using (SyncForm form = new SyncForm(ScratchDatabase.Server, db.Name, pictures))
+            using (SyncForm form = NewForm())
             {
                 Assert.Empty(Rows(form));
             }
