@@ -137,8 +137,6 @@ namespace SellaDor.StorageClientExtensions
 			if (!IsQueryOverDataSource(expression))
 				throw new InvalidProgramException("No query over the data source was specified.");
 
-			MethodCallExpression call = (MethodCallExpression)expression;
-
 			// The stored token is passed in before the visitor runs, so a paging position kept
 			// from an earlier execution applies to this one.
 			XTableServiceVisitor handler;

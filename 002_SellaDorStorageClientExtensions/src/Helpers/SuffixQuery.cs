@@ -22,13 +22,7 @@ namespace SellaDor.StorageClientExtensions.Helpers
 				return data;
 
 			var unary = (UnaryExpression)methodExpr.Arguments[1];
-			var operand = unary.Operand;
-
-			var operandType = operand.Type;
-
-			var typeArgs = operandType.GetGenericArguments();
-
-			var instanceType = typeArgs[0];
+			var instanceType = unary.Operand.Type.GetGenericArguments()[0];
 
 			Expression<Func<T, bool>> result = null;
 

@@ -204,7 +204,6 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
         private static BinaryExpression BuildEqFuncFor<T>(Expression prop, object val, out int paramCount)
         {
             BinaryExpression basePredicate = null;
-            ParameterExpression pe = Expression.Parameter(typeof(T), "t");
 
             paramCount = 0;
 

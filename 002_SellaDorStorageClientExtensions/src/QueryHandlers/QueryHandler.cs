@@ -55,10 +55,7 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
 		{
 			// Call arguments hold lambdas wrapped in a quote node, so the lambda is the unary
 			// operand; any other node type makes the cast throw InvalidCastException.
-			var operand = ((UnaryExpression)expr);
-			return
-
-			 (T)operand.Operand;
+			return (T)((UnaryExpression)expr).Operand;
 		}
 
 		/// <summary>
@@ -69,8 +66,7 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
 		/// <returns></returns>
 		protected T GetValueFromConstant<T>(Expression expr)
 		{
-			ConstantExpression ce = ((ConstantExpression)expr);
-			return (T)ce.Value;
+			return (T)((ConstantExpression)expr).Value;
 		}
 		#endregion
 
