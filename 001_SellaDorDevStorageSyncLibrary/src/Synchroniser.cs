@@ -141,16 +141,16 @@ namespace SellaDor.DevStorageSyncLibrary
 
             foreach (Column column in columns)
             {
-                bool containingColumn = true;
+                bool noMatchingProperty = true;
                 for (int i = 0; i < properties.Length; i++)
                 {
                     if (column.Name == properties[i].Name)
                     {
-                        containingColumn = false;
+                        noMatchingProperty = false;
                         break;
                     }
                 }
-                if (containingColumn)
+                if (noMatchingProperty)
                 {
                     action.Type = DatabaseActionType.Alter;
                     action.DropColumn(column.Name);
