@@ -67,8 +67,8 @@ namespace SellaDor.StorageClientExtensions
         private QueryHandler GetWhereHandler(MethodCallExpression m)
         {
             Type t = TypeSystem.GetElementType(m.Arguments[0].Type);
-            Type wht = typeof(WhereQueryHandler<>).MakeGenericType(new Type[] { t });
-            return (QueryHandler)Activator.CreateInstance(wht, new object[] { Context, m, Data, ContinuationToken });
+            Type handlerType = typeof(WhereQueryHandler<>).MakeGenericType(new Type[] { t });
+            return (QueryHandler)Activator.CreateInstance(handlerType, new object[] { Context, m, Data, ContinuationToken });
         }
 
         private QueryHandler GetSelectHandler(MethodCallExpression m)
@@ -77,36 +77,36 @@ namespace SellaDor.StorageClientExtensions
             UnaryExpression unaryExpr = (UnaryExpression)m.Arguments[1];
             Expression operand = unaryExpr.Operand;
             Type selType = operand.Type.GetGenericArguments()[1];
-            Type sht = typeof(SelectQueryHandler<,>).MakeGenericType(new Type[] { t, selType });
-            return (QueryHandler)Activator.CreateInstance(sht, new object[] { Context, Expression, m, Data, ContinuationToken });
+            Type handlerType = typeof(SelectQueryHandler<,>).MakeGenericType(new Type[] { t, selType });
+            return (QueryHandler)Activator.CreateInstance(handlerType, new object[] { Context, Expression, m, Data, ContinuationToken });
         }
 
         private QueryHandler GetJoinHandler(MethodCallExpression m)
         {
-            Type t1 = TypeSystem.GetElementType(m.Arguments[0].Type);
-            Type t2 = TypeSystem.GetElementType(m.Arguments[1].Type);
-            UnaryExpression unaryExpr2 = (UnaryExpression)m.Arguments[2];
-            Expression operand2 = unaryExpr2.Operand;
-            Type outerKeyType = operand2.Type.GetGenericArguments()[1];
-            UnaryExpression unaryExpr3 = (UnaryExpression)m.Arguments[4];
-            Expression operand3 = unaryExpr3.Operand;
-            Type joinType = operand3.Type.GetGenericArguments()[2];
-            Type jht = typeof(JoinQueryHandler<,,,>).MakeGenericType(new Type[] { t1, t2, outerKeyType, joinType });
-            return (QueryHandler)Activator.CreateInstance(jht, new object[] { Context, Expression, m, Data, JoinOption, ContinuationToken });
+            Type outerType = TypeSystem.GetElementType(m.Arguments[0].Type);
+            Type innerType = TypeSystem.GetElementType(m.Arguments[1].Type);
+            UnaryExpression outerKeyExpr = (UnaryExpression)m.Arguments[2];
+            Expression outerKeySelector = outerKeyExpr.Operand;
+            Type outerKeyType = outerKeySelector.Type.GetGenericArguments()[1];
+            UnaryExpression resultSelectorExpr = (UnaryExpression)m.Arguments[4];
+            Expression resultSelector = resultSelectorExpr.Operand;
+            Type resultType = resultSelector.Type.GetGenericArguments()[2];
+            Type handlerType = typeof(JoinQueryHandler<,,,>).MakeGenericType(new Type[] { outerType, innerType, outerKeyType, resultType });
+            return (QueryHandler)Activator.CreateInstance(handlerType, new object[] { Context, Expression, m, Data, JoinOption, ContinuationToken });
         }
 
         private QueryHandler GetFirstHandler(MethodCallExpression m, bool allowDefault)
         {
             Type t = TypeSystem.GetElementType(m.Arguments[0].Type);
-            Type fht = typeof(FirstQueryHandler<>).MakeGenericType(new Type[] { t });
-            return (QueryHandler)Activator.CreateInstance(fht, new object[] { Data, ContinuationToken, allowDefault });
+            Type handlerType = typeof(FirstQueryHandler<>).MakeGenericType(new Type[] { t });
+            return (QueryHandler)Activator.CreateInstance(handlerType, new object[] { Data, ContinuationToken, allowDefault });
         }
 
         private QueryHandler GetTakeHandler(MethodCallExpression m)
         {
             Type t = TypeSystem.GetElementType(m.Arguments[0].Type);
-            Type tht = typeof(TakeQueryHandler<>).MakeGenericType(new Type[] { t });
-            return (QueryHandler)Activator.CreateInstance(tht, new object[] { m, Data, ContinuationToken });
+            Type handlerType = typeof(TakeQueryHandler<>).MakeGenericType(new Type[] { t });
+            return (QueryHandler)Activator.CreateInstance(handlerType, new object[] { m, Data, ContinuationToken });
         }
 
 

@@ -45,8 +45,8 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
             {
                 string entitySetName = GetValueFromConstant<IXTableServiceQuery>(m.Arguments[0]).EntitySetName;
                 DataServiceQuery<T> q = context.CreateQuery<T>(entitySetName);
-                ParameterExpression tse = Expression.Parameter(typeof(T), "x");
-                q = (DataServiceQuery<T>)Queryable.Select(q, Expression.Lambda<Func<T, T>>(tse, tse));
+                ParameterExpression x = Expression.Parameter(typeof(T), "x");
+                q = (DataServiceQuery<T>)Queryable.Select(q, Expression.Lambda<Func<T, T>>(x, x));
                 q = SuffixQuery.SuffixWhere(e, q);
                 q = SuffixQuery.SuffixExtras<T>(e, q, ContinuationToken);
 
@@ -70,17 +70,17 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
             ConcurrentQuery<U> concurrentQuery = new ConcurrentQuery<U>();
 
             BinaryExpression basePredicate = null;
-            int pc = 0, pt = 0;
+            int paramCount = 0, paramTotal = 0;
 
             foreach (IGrouping<V, T> g in groups)
             {
-                BinaryExpression curExp = BuildEqFuncFor<U>(innerKey.Body, g.Key, out pc);
-                pt += pc;
-                if (pt > maxTableServiceFilterParams)
+                BinaryExpression curExp = BuildEqFuncFor<U>(innerKey.Body, g.Key, out paramCount);
+                paramTotal += paramCount;
+                if (paramTotal > maxTableServiceFilterParams)
                 {
                      concurrentQuery.AddQuery(context.CreateQuery<U>(entitySetNameInner).Where(BinaryToLambda<U>(basePredicate, innerKey.Parameters[0])));
                     basePredicate = curExp;
-                    pt = pc;
+                    paramTotal = paramCount;
                 }
                 else
                 {
@@ -111,8 +111,8 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
             {
                 string entitySetNameOuter = GetValueFromConstant<IXTableServiceQuery>(m.Arguments[0]).EntitySetName;
                 DataServiceQuery<T> q = context.CreateQuery<T>(entitySetNameOuter);
-                ParameterExpression tse = Expression.Parameter(typeof(T), "x");
-                q = (DataServiceQuery<T>)Queryable.Select(q, Expression.Lambda<Func<T, T>>(tse, tse));
+                ParameterExpression x = Expression.Parameter(typeof(T), "x");
+                q = (DataServiceQuery<T>)Queryable.Select(q, Expression.Lambda<Func<T, T>>(x, x));
                 q = SuffixQuery.SuffixWhere(e, q);
                 q = SuffixQuery.SuffixExtras<T>(e, q, ContinuationToken);
 
@@ -131,14 +131,14 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
 
             // 3. build query for every inner item
             string entitySetNameInner = GetValueFromConstant<IXTableServiceQuery>(m.Arguments[1]).EntitySetName;
-            int c;
-            DataServiceQuery<U> q2 = context.CreateQuery<U>(entitySetNameInner);
-            BinaryExpression be = BuildEqFuncFor<U>(innerKey.Body, outerKey.Body, out c);
+            int paramCount;
+            DataServiceQuery<U> innerQuery = context.CreateQuery<U>(entitySetNameInner);
+            BinaryExpression be = BuildEqFuncFor<U>(innerKey.Body, outerKey.Body, out paramCount);
             if (be != null)
             {
-                q2 = (DataServiceQuery<U>)Queryable.Where(q2, BinaryToLambda<U>(be, innerKey.Parameters[0]));
+                innerQuery = (DataServiceQuery<U>)Queryable.Where(innerQuery, BinaryToLambda<U>(be, innerKey.Parameters[0]));
             }
-            q2.BeginExecute(SetInnerData, q2);
+            innerQuery.BeginExecute(SetInnerData, innerQuery);
 
             // wait until both queries have finished, or one has failed, before continuing.
             if (!this.autoEvent.WaitOne(timeoutMilliseconds, false))
@@ -158,11 +158,11 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
             DataServiceQuery<T> q = (result.AsyncState as DataServiceQuery<T>);
             try
             {
-                QueryOperationResponse<T> result2 = (QueryOperationResponse<T>)q.EndExecute(result);
+                QueryOperationResponse<T> response = (QueryOperationResponse<T>)q.EndExecute(result);
                 lock (this.autoEvent)
                 {
-                    this.outerData = result2.AsQueryable();
-                    this.ContinuationToken = ContinuationToken.GetFromQueryResponse(result2);
+                    this.outerData = response.AsQueryable();
+                    this.ContinuationToken = ContinuationToken.GetFromQueryResponse(response);
 
                     if (this.innerData != null)
                     {

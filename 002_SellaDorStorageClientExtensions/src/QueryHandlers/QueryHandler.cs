@@ -116,8 +116,8 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
 
 	internal class TakeQueryHandler<T> : QueryHandler
 	{
-		public TakeQueryHandler(MethodCallExpression m, IQueryable<T> data, ContinuationToken continutationToken)
-			: base(data, continutationToken)
+		public TakeQueryHandler(MethodCallExpression m, IQueryable<T> data, ContinuationToken continuationToken)
+			: base(data, continuationToken)
 		{
 			// With no earlier query there is nothing to limit, so Data stays null as set by the
 			// base constructor.
