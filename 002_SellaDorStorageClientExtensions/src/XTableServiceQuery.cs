@@ -81,7 +81,7 @@ namespace SellaDor.StorageClientExtensions
         public IEnumerable<T> Execute()
         {
             // since the Execute<TResult>() returns IEnumerable<TResult> instead of ExecuteSegmented which returns a
-            // ResultSegment, we must pass the data context into the provider && then assign the contination token back from here
+            // ResultSegment, we must pass the data context into the provider && then assign the continuation token back from here
             XTableServiceQueryProvider provider = (XTableServiceQueryProvider)Provider;
             provider.ContinuationToken = ContinuationToken;
             IEnumerable<T> results = Provider.Execute<IEnumerable<T>>(Expression);

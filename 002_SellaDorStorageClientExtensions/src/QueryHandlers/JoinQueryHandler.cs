@@ -39,7 +39,7 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
 
         private IQueryable GetWithUniqueInnerEntities(TableServiceContext context, Expression e, MethodCallExpression m, IQueryable<T> data, Expression<Func<T, V>> outerKey, Expression<Func<U, V>> innerKey, Expression<Func<T, U, W>> resultSelector)
         {
-             // 1. execute external quert
+             // 1. execute external query
             IQueryable<T> outerData = data;
             if (outerData == null)
             {
@@ -94,7 +94,7 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
             // with no outer entities there is nothing to look up
             if (basePredicate != null) concurrentQuery.AddQuery(context.CreateQuery<U>(entitySetNameInner).Where(BinaryToLambda<U>(basePredicate, innerKey.Parameters[0])));
 
-            // ok... now we have out list of inner entities
+            // ok... now we have our list of inner entities
             IEnumerable<U> innerData = concurrentQuery.Execute();
 
             return Queryable.Join(outerData, innerData, outerKey, innerKey, resultSelector);
@@ -102,7 +102,7 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
 
         private IQueryable GetWithAllInnerEntities(TableServiceContext context, Expression e, MethodCallExpression m, IQueryable<T> data, Expression<Func<T, V>> outerKey, Expression<Func<U, V>> innerKey, Expression<Func<T, U, W>> resultSelector)
         {
-             // 1. execute external quert
+             // 1. execute external query
             this.outerData = data;
             this.innerData = null;
             this.autoEvent = new AutoResetEvent(false);

@@ -46,7 +46,7 @@ namespace SellaDor.StorageClientExtensions.QueryHandlers
 		#region Expression Helpers
 
 		/// <summary>
-		/// Gets the expression from a lambada (unary) expression.
+		/// Gets the expression from a lambda (unary) expression.
 		/// </summary>
 		/// <typeparam name="T"></typeparam>
 		/// <param name="expr">The expr.</param>
